@@ -1,0 +1,126 @@
+using System;
+using System.Diagnostics;
+using System.Collections.Generic;
+
+using AudioCapture.Media;
+
+using Interop.Core;
+using System.Timers;
+
+namespace AudioCapture.Core
+{
+    /// <summary>
+    /// Keeps the delegate handed to native code reachable until the engine calls it. Without that,
+    /// the garbage collector could collect it while the engine still holds its pointer.
+    /// </summary>
+    internal class ResultCallback
+    {
+        /// <summary>
+        /// These static tables root each wrapper until its callback fires.
+        /// </summary>
+        static Dictionary<Library.tFnOnResult, ResultCallback> _pending = new Dictionary<Library.tFnOnResult, ResultCallback>();
+        static Dictionary<Library.tFnOnCompleteCallback, ResultCallback> _pendingComplete = new Dictionary<Library.tFnOnCompleteCallback, ResultCallback>();
+
+
+        Base _delegate;
+        FnOnResult _fnDelegate;
+        Library.tFnOnResult _fnResultCallback;
+        FnOnCompleteCallback _fnDelegateComplete;
+        Library.tFnOnCompleteCallback _fnResultCompleteCallback;
+
+        internal ResultCallback(Base oDelegate, FnOnResult fnDelegate)
+        {
+            _delegate = oDelegate;
+            _fnDelegate = fnDelegate;
+            _fnResultCallback = new Library.tFnOnResult(OnResult);
+
+            lock (_pending)
+            {
+                _pending.Add(_fnResultCallback, this);
+            }
+        }
+
+        internal ResultCallback(Base oDelegate, FnOnCompleteCallback fnDelegate)
+        {
+            _delegate = oDelegate;
+            _fnDelegateComplete = fnDelegate;
+            _fnResultCompleteCallback = new Library.tFnOnCompleteCallback(OnResultComplete);
+
+            lock (_pendingComplete)
+            {
+                _pendingComplete.Add(_fnResultCompleteCallback, this);
+            }
+        }
+
+        /// <summary>
+        /// Single-shot: the entry is removed in finally whatever the outcome, so the delegate is no
+        /// longer rooted after the first call.
+        /// </summary>
+        int OnResult(IntPtr pResult)
+        {
+            try
+            {
+                // Returns 1 when no handler was given, and 0 after the handler runs.
+                if (null == _fnDelegate)
+                    return 1;
+                // Passing attach as false adds a reference, so the wrapper stays valid
+                // independently of the engine's own reference.
+                Base b = new Base(_delegate.Library, pResult, false);
+                _fnDelegate(b);
+                return 0;
+            }
+            catch (Exception ex)
+            {
+                Trace.WriteLine("ResultCallback::OnResult()::Failed");
+                Trace.WriteLine("Exception: " + ex.Message);
+                Trace.WriteLine(ex.StackTrace);
+            }
+            finally
+            {
+                lock (_pending)
+                {
+                    _pending.Remove(_fnResultCallback);
+                }
+            }
+            // Reached only when the handler threw. -1 reports the failure back to the engine.
+            return -1;
+        
+        }
+
+        int OnResultComplete(string text)
+        {
+            try
+            {
+                if (null == _fnDelegate)
+                    return 1;
+                Base b = new Base(_delegate.Library, text, false);
+                _fnDelegate(b);
+                return 0;
+            }
+            catch (Exception ex)
+            {
+                Trace.WriteLine("ResultCallback::OnResult()::Failed");
+                Trace.WriteLine("Exception: " + ex.Message);
+                Trace.WriteLine(ex.StackTrace);
+            }
+            finally
+            {
+                lock (_pendingComplete)
+                {
+                    _pendingComplete.Remove(_fnResultCompleteCallback);
+                }
+            }
+            return -1;
+
+        }
+        
+        /// <summary>
+        /// Lets a ResultCallback be passed wherever the native function expects its result
+        /// delegate.
+        /// </summary>
+        public static implicit operator Library.tFnOnResult(ResultCallback t)
+        {
+            return t._fnResultCallback;
+        }
+    }
+}
