@@ -58,12 +58,12 @@ namespace AudioCapture.Core
             IntPtr pMediaSource,
             byte* buffer, uint size);
         internal unsafe delegate int tFn_MediaSource_StartRecordingBegin(
-            FnOnCompleteCallback fnOnCompleteCallback,
+            tFnOnResult fnOnResult, FnOnCompleteCallback fnOnCompleteCallback,
             byte* pFilename, int cbFilename);
         internal delegate int tFn_MediaSource_StartRecordingEnd(
             IntPtr pMediaSource, IntPtr pResult);
         internal delegate int tFn_MediaSource_StopRecordingBegin(
-            FnOnCompleteCallback fnOnCompleteCallback);
+            tFnOnResult fnOnResult, FnOnCompleteCallback fnOnCompleteCallback);
         internal delegate int tFn_MediaSource_StopRecordingEnd(
             FnOnCompleteCallback fnOnCompleteCallback);
 

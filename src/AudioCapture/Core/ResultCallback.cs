@@ -122,5 +122,24 @@ namespace AudioCapture.Core
         {
             return t._fnResultCallback;
         }
+
+        /// <summary>
+        /// Lets a ResultCallback stand where the engine expects a completion callback: the text
+        /// reaches the FnOnResult handler through OnResultComplete, and the wrapper is rooted in
+        /// the completion table instead of the result table.
+        /// </summary>
+        public static implicit operator FnOnCompleteCallback(ResultCallback t)
+        {
+            lock (_pending)
+            {
+                _pending.Remove(t._fnResultCallback);
+            }
+            lock (_pendingComplete)
+            {
+                t._fnResultCompleteCallback = new Library.tFnOnCompleteCallback(t.OnResultComplete);
+                _pendingComplete.Add(t._fnResultCompleteCallback, t);
+            }
+            return new FnOnCompleteCallback(t._fnResultCompleteCallback);
+        }
     }
 }

@@ -78,11 +78,14 @@ namespace AudioCapture.Media
 
         public bool CreateMediaSourceEnd(MediaSource mediaSource, Core.Base result)
         {
-            return true;
+            int hr = _dll.MediaSource_CoCreateEnd(_ptr, mediaSource, result);
+            Core.Base.ThrowFailed(hr);
+            return (0 == hr);
         }
 
         public void Close(MediaSource mediaSource, Core.FnOnResult fnResult)
         {
+            Close(mediaSource, (Core.FnOnCompleteCallback)new Core.ResultCallback(this, fnResult));
         }
         public void Close(MediaSource mediaSource,  Core.FnOnCompleteCallback fnResult)
         {

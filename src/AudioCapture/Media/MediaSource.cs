@@ -150,9 +150,10 @@ namespace AudioCapture.Media
                 _callbackKeepAlive[_fnOnFrame] = this;
                 _callbackKeepAlive[_fnOnStatus] = this;
 
-                // Only the frame callback is handed to the native library; the status delegate is
-                // kept alive but not registered here.
+                // Both callbacks are handed to the native library.
                 int hr = _dll.MediaSource_AddCallback(_fnOnFrame);
+                ThrowFailed(hr);
+                hr = _dll.MediaSource_AddStatusCallback(_ptr, _fnOnStatus);
                 ThrowFailed(hr);
 
             }
@@ -199,6 +200,11 @@ namespace AudioCapture.Media
                 if (handler != null)
                 {
                     handler(frame);
+                }
+                var frameHandler = eOnFrameHandlerInternal;
+                if (frameHandler != null)
+                {
+                    frameHandler(new MediaFrame(frame));
                 }
 
                 return 0;
@@ -366,7 +372,7 @@ namespace AudioCapture.Media
             {
                 var resultCallback = new Core.ResultCallback(this, fnResult);
 
-                var hr = _dll.MediaSource_StartRecordingBegin(fnOnCompleteCallback, pFilenameBuffer, cbFilename + 2);
+                var hr = _dll.MediaSource_StartRecordingBegin(resultCallback, fnOnCompleteCallback, pFilenameBuffer, cbFilename + 2);
                 ThrowFailed(hr);
                 // True only when the native call returns exactly 0.
                 return (0 == hr);
@@ -382,7 +388,7 @@ namespace AudioCapture.Media
         public bool StopRecordingBegin(Core.FnOnResult fnResult, Core.FnOnCompleteCallback fnOnCompleteCallback) {
             var resultCallback = new Core.ResultCallback(this, fnResult);
 
-            var hr = _dll.MediaSource_StopRecordingBegin(fnOnCompleteCallback);
+            var hr = _dll.MediaSource_StopRecordingBegin(resultCallback, fnOnCompleteCallback);
             ThrowFailed(hr);
             return (0 == hr);
         }        
