@@ -233,6 +233,15 @@ static int StopDevice(void)
     return 1;
 }
 
+static int Recording(void)
+{
+    int recording;
+    pthread_mutex_lock(&lock);
+    recording = NULL != file;
+    pthread_mutex_unlock(&lock);
+    return recording;
+}
+
 int Base_Addref(Object *p)
 {
     return p->vtbl->AddRef(p);
@@ -382,13 +391,9 @@ int MediaSource_StartRecordingBegin(FnOnResult fnOnResult, FnOnComplete fnOnComp
 
 int MediaSource_StartRecordingEnd(void *pMediaSource, Object *pResult)
 {
-    int recording;
     if (!pResult)
         return E_POINTER;
-    pthread_mutex_lock(&lock);
-    recording = NULL != file;
-    pthread_mutex_unlock(&lock);
-    return 0 > pResult->hr ? pResult->hr : recording ? S_OK : S_FALSE;
+    return 0 > pResult->hr ? pResult->hr : Recording() ? S_OK : S_FALSE;
 }
 
 int MediaSource_StopRecordingBegin(FnOnResult fnOnResult, FnOnComplete fnOnComplete)
@@ -402,10 +407,7 @@ int MediaSource_StopRecordingBegin(FnOnResult fnOnResult, FnOnComplete fnOnCompl
 
 int MediaSource_StopRecordingEnd(FnOnComplete fnOnComplete)
 {
-    int recording;
-    pthread_mutex_lock(&lock);
-    recording = NULL != file;
-    pthread_mutex_unlock(&lock);
+    int recording = Recording();
     if (fnOnComplete)
         fnOnComplete(recording ? "recording" : "stopped");
     return recording ? S_FALSE : S_OK;
