@@ -96,7 +96,6 @@ static FnOnFrame onFrame;
 static FnOnStatus onStatus;
 static FILE *file;
 static uint32_t dataBytes;
-static int running;
 static pthread_t device;
 
 static WaveFormat Format(void)
@@ -195,7 +194,7 @@ static void *Device(void *arg)
 
         usleep(10000);
         pthread_mutex_lock(&lock);
-        if (!running) {
+        if (!file) {
             pthread_mutex_unlock(&lock);
             return NULL;
         }
@@ -221,7 +220,6 @@ static int StopDevice(void)
     pthread_mutex_lock(&lock);
     f = file;
     file = NULL;
-    running = 0;
     pthread_mutex_unlock(&lock);
     if (!f)
         return 0;
@@ -376,7 +374,6 @@ int MediaSource_StartRecordingBegin(FnOnResult fnOnResult, FnOnComplete fnOnComp
     else {
         dataBytes = 0;
         WriteHeader(file, 0);
-        running = 1;
         pthread_create(&device, NULL, Device, file);
     }
     pthread_mutex_unlock(&lock);
