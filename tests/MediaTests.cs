@@ -168,10 +168,17 @@ namespace AudioCapture.Tests
         }
 
         [Fact]
-        public void ShutsTheEngineDown()
+        public void ShutsTheEngineDownAndLoadsItAgain()
         {
-            Manager();
+            MediaManager before = Manager();
             Assert.True(MediaModule.Shutdown());
+            Assert.False(MediaModule.Shutdown());
+            Assert.Null(MediaModule.GetMediaManager());
+
+            Assert.NotSame(before, Manager());
+            MediaSource source = Create();
+            Assert.True(MediaModule.GetMediaManager().CreateMediaSourceEnd(source, created));
+            MediaModule.GetMediaManager().Close(source, t => 0);
         }
     }
 }

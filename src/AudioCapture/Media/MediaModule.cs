@@ -20,12 +20,12 @@ namespace AudioCapture.Media
         }
         public static bool Initialize(string libPath)
         {
-            // A trailing separator is trimmed because LoadLibrary appends a backslash. A null path
-            // becomes empty.
+            // A trailing separator is trimmed because LoadLibrary appends a backslash. A null or
+            // empty path becomes the current directory.
             string _libraryPath;
-            if (libPath == null)
+            if (String.IsNullOrEmpty(libPath))
             {
-                _libraryPath = "";
+                _libraryPath = ".";
             }
             else if (libPath.EndsWith("/") || libPath.EndsWith("\\"))
             {
@@ -60,6 +60,7 @@ namespace AudioCapture.Media
             }
             int hr = _Library.ModuleShutdown();
             Core.Base.ThrowFailed(hr);
+            _Library = null;
             return true;
         }
 
