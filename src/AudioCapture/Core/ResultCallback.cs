@@ -91,6 +91,8 @@ namespace AudioCapture.Core
         {
             try
             {
+                if (null != _fnDelegateComplete)
+                    return _fnDelegateComplete(text);
                 if (null == _fnDelegate)
                     return 1;
                 Base b = new Base(_delegate.Library, text, false);
@@ -130,16 +132,17 @@ namespace AudioCapture.Core
         /// </summary>
         public static implicit operator FnOnCompleteCallback(ResultCallback t)
         {
+            FnOnCompleteCallback fn = t.OnResultComplete;
             lock (_pending)
             {
                 _pending.Remove(t._fnResultCallback);
             }
             lock (_pendingComplete)
             {
-                t._fnResultCompleteCallback = new Library.tFnOnCompleteCallback(t.OnResultComplete);
+                t._fnResultCompleteCallback = new Library.tFnOnCompleteCallback(fn.Invoke);
                 _pendingComplete.Add(t._fnResultCompleteCallback, t);
             }
-            return new FnOnCompleteCallback(t._fnResultCompleteCallback);
+            return fn;
         }
     }
 }
