@@ -28,7 +28,7 @@ namespace AudioCapture.Media
 
         private void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
-            Logger.Instance.LogException(new Exception(e.ToString()), String.Format("Exception occurred in {0}", sender.GetType().Name));
+            Logger.Instance.LogException(e.ExceptionObject as Exception ?? new Exception(e.ExceptionObject.ToString()), String.Format("Exception occurred in {0}", sender.GetType().Name));
         }
         
         public MediaSource CreateMediaSourceBegin(
