@@ -31,11 +31,11 @@ namespace jalderia.utilities.process
     {
         protected IntPtr _handle;
 
-        [DllImport("Kernel32", EntryPoint="LoadLibrary")]
+        [DllImport("Kernel32", EntryPoint="LoadLibrary", SetLastError=true)]
         protected static extern IntPtr LoadLibrary(string lib);
         [DllImport("Kernel32", EntryPoint="FreeLibrary")]
         protected static extern bool FreeLibrary(IntPtr handle);
-        [DllImport("Kernel32", EntryPoint="GetProcAddress")]
+        [DllImport("Kernel32", EntryPoint="GetProcAddress", SetLastError=true)]
         protected static extern IntPtr GetProcAddress(
             IntPtr handle,
             string name);
