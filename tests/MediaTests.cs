@@ -17,15 +17,6 @@ namespace AudioCapture.Tests
     [Collection("engine")]
     public class MediaTests
     {
-        /// <summary>Reaches MediaModule's own load, which a caller's Initialize runs once.</summary>
-        private class Module : MediaModule
-        {
-            public static Library Load(string folder)
-            {
-                return LoadLibrary(folder);
-            }
-        }
-
         private static readonly string Folder = AppDomain.CurrentDomain.BaseDirectory;
 
         private static MediaManager Manager()
@@ -57,7 +48,9 @@ namespace AudioCapture.Tests
             Assert.NotNull(MediaModule.getLibrary());
             string empty = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             Directory.CreateDirectory(empty);
-            Assert.ThrowsAny<Exception>(() => Module.Load(empty));
+            Assert.True(MediaModule.Shutdown());
+            Assert.ThrowsAny<Exception>(() => MediaModule.Initialize(empty));
+            Assert.Null(MediaModule.getLibrary());
         }
 
         [Fact]
