@@ -50,7 +50,6 @@ namespace jalderia.utilities.process
             if (IntPtr.Zero == _handle)
             {
                 int hr = Marshal.GetHRForLastWin32Error();
-                System.ComponentModel.Win32Exception x = new System.ComponentModel.Win32Exception(hr);
                 Marshal.ThrowExceptionForHR(hr);
             }
         }
