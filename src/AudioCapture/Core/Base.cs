@@ -1,8 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 
-using jalderia.utilities.process;
-
 namespace AudioCapture.Core
 {
     /// <summary>

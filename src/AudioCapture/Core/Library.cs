@@ -30,7 +30,7 @@ namespace AudioCapture.Core
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
         internal delegate int tFnOnFrame(
-            [MarshalAs(UnmanagedType.Interface)]Interop.Core.BaseInterface pFrame);
+            [MarshalAs(UnmanagedType.Interface)]BaseInterface pFrame);
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
         internal delegate int tFnOnResult(IntPtr pResult);
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]

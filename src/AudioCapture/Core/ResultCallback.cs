@@ -2,11 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Collections.Generic;
 
-using AudioCapture.Media;
-
-using Interop.Core;
-using System.Timers;
-
 namespace AudioCapture.Core
 {
     /// <summary>

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 
 using System.Runtime.InteropServices;
-using System.Threading;
-using jalderia.utilities.process;
 using CSharp.Library.Log;
 
 namespace AudioCapture.Media

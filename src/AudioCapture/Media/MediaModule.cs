@@ -1,9 +1,5 @@
 using System;
 
-using System.Threading;
-using jalderia.utilities.process;
-
-
 namespace AudioCapture.Media
 {
     /// <summary>
