@@ -78,7 +78,7 @@ namespace AudioCapture.Media
         {
             int hr = _dll.MediaSource_CoCreateEnd(_ptr, mediaSource, result);
             Core.Base.ThrowFailed(hr);
-            return (0 == hr);
+            return (S_OK == hr);
         }
 
         public void Close(MediaSource mediaSource, Core.FnOnResult fnResult)

@@ -354,7 +354,7 @@ namespace AudioCapture.Media
         public bool GetInitializeResult(Core.Base result)
         {
             int pInitSucceeded = 0;
-            int hr = _dll.MediaSource_EndGetInitializeResult(_ptr, ref pInitSucceeded, (IntPtr)result);
+            int hr = _dll.MediaSource_EndGetInitializeResult(_ptr, ref pInitSucceeded, result);
             ThrowFailed(hr);
             // The native side reports success as the integer 1; any other value counts as failure.
             return (1 == pInitSucceeded);
@@ -374,15 +374,15 @@ namespace AudioCapture.Media
 
                 var hr = _dll.MediaSource_StartRecordingBegin(resultCallback, fnOnCompleteCallback, pFilenameBuffer, cbFilename + 2);
                 ThrowFailed(hr);
-                // True only when the native call returns exactly 0.
-                return (0 == hr);
+                // True only when the native call returns exactly S_OK.
+                return (S_OK == hr);
             }
         }
 
         public bool StartRecordingEnd(Core.Base pResult) {
-            int hr = _dll.MediaSource_StartRecordingEnd(_ptr, (IntPtr)pResult);
+            int hr = _dll.MediaSource_StartRecordingEnd(_ptr, pResult);
             ThrowFailed(hr);
-            return (0 == hr);
+            return (S_OK == hr);
         }
 
         public bool StopRecordingBegin(Core.FnOnResult fnResult, Core.FnOnCompleteCallback fnOnCompleteCallback) {
@@ -390,13 +390,13 @@ namespace AudioCapture.Media
 
             var hr = _dll.MediaSource_StopRecordingBegin(resultCallback, fnOnCompleteCallback);
             ThrowFailed(hr);
-            return (0 == hr);
+            return (S_OK == hr);
         }        
         
         public bool StopRecordingEnd(Core.FnOnCompleteCallback fnOnCompleteCallback) {
             var hr = _dll.MediaSource_StopRecordingEnd(fnOnCompleteCallback);
             ThrowFailed(hr);
-            return (0 == hr);
+            return (S_OK == hr);
         }
 
 
