@@ -17,15 +17,15 @@ namespace AudioCapture.Core
         static Dictionary<Library.tFnOnCompleteCallback, ResultCallback> _pendingComplete = new Dictionary<Library.tFnOnCompleteCallback, ResultCallback>();
 
 
-        Base _delegate;
+        Base _owner;
         FnOnResult _fnDelegate;
         Library.tFnOnResult _fnResultCallback;
         FnOnCompleteCallback _fnDelegateComplete;
         Library.tFnOnCompleteCallback _fnResultCompleteCallback;
 
-        internal ResultCallback(Base oDelegate, FnOnResult fnDelegate)
+        internal ResultCallback(Base owner, FnOnResult fnDelegate)
         {
-            _delegate = oDelegate;
+            _owner = owner;
             _fnDelegate = fnDelegate;
             _fnResultCallback = new Library.tFnOnResult(OnResult);
 
@@ -35,9 +35,9 @@ namespace AudioCapture.Core
             }
         }
 
-        internal ResultCallback(Base oDelegate, FnOnCompleteCallback fnDelegate)
+        internal ResultCallback(Base owner, FnOnCompleteCallback fnDelegate)
         {
-            _delegate = oDelegate;
+            _owner = owner;
             _fnDelegateComplete = fnDelegate;
             _fnResultCompleteCallback = new Library.tFnOnCompleteCallback(OnResultComplete);
 
@@ -60,7 +60,7 @@ namespace AudioCapture.Core
                     return 1;
                 // Passing attach as false adds a reference, so the wrapper stays valid
                 // independently of the engine's own reference.
-                Base b = new Base(_delegate.Library, pResult, false);
+                Base b = new Base(_owner.Library, pResult, false);
                 _fnDelegate(b);
                 return 0;
             }
@@ -90,7 +90,7 @@ namespace AudioCapture.Core
                     return _fnDelegateComplete(text);
                 if (null == _fnDelegate)
                     return 1;
-                Base b = new Base(_delegate.Library, text, false);
+                Base b = new Base(_owner.Library, text, false);
                 _fnDelegate(b);
                 return 0;
             }
