@@ -112,15 +112,15 @@ namespace AudioCapture.Media
                 foreach (KeyValuePair<string, string> kv in properties)
                 {
                     char[] c = kv.Key.ToCharArray();
-                    int ccStr = 2 * c.Length;
-                    Buffer.BlockCopy(c, 0, rgb, nPos, ccStr);
-                    nPos += ccStr;
+                    int cbStr = 2 * c.Length;
+                    Buffer.BlockCopy(c, 0, rgb, nPos, cbStr);
+                    nPos += cbStr;
                     Buffer.BlockCopy("\0".ToCharArray(), 0, rgb, nPos, 2);
                     nPos += 2;
                     c = kv.Value.ToCharArray();
-                    ccStr = 2 * c.Length;
-                    Buffer.BlockCopy(c, 0, rgb, nPos, ccStr);
-                    nPos += ccStr;
+                    cbStr = 2 * c.Length;
+                    Buffer.BlockCopy(c, 0, rgb, nPos, cbStr);
+                    nPos += cbStr;
                     Buffer.BlockCopy("\0".ToCharArray(), 0, rgb, nPos, 2);
                     nPos += 2;
                 }

@@ -18,18 +18,18 @@ namespace AudioCapture.Media
         {
             // A trailing separator is trimmed because LoadLibrary appends a backslash. A null or
             // empty path becomes the current directory.
-            string _libraryPath;
+            string libraryPath;
             if (String.IsNullOrEmpty(libPath))
             {
-                _libraryPath = ".";
+                libraryPath = ".";
             }
             else if (libPath.EndsWith("/") || libPath.EndsWith("\\"))
             {
-                _libraryPath = libPath.Substring(0, libPath.Length - 1);
+                libraryPath = libPath.Substring(0, libPath.Length - 1);
             }
             else
             {
-                _libraryPath = libPath;
+                libraryPath = libPath;
             }
 
             // Once loaded, later calls return true without loading again, and their path is
@@ -38,7 +38,7 @@ namespace AudioCapture.Media
             {
                 return true;
             }
-            _Library = LoadLibrary(_libraryPath);
+            _Library = LoadLibrary(libraryPath);
             return !(null == _Library);
         }
 
@@ -80,13 +80,13 @@ namespace AudioCapture.Media
             return _mediaManager;
         }
 
-        protected static Core.Library LoadLibrary(string _libraryPath)
+        protected static Core.Library LoadLibrary(string libraryPath)
         {
             string lib;
 
             lock (Core.Library.Lock)
             {
-                lib = _libraryPath + "\\" + "AudioCaptureLib.dll";
+                lib = libraryPath + "\\" + "AudioCaptureLib.dll";
 
                 Core.Library l = Core.Library.Create(lib);
                 // The module must initialize successfully before the library is returned. A

@@ -257,15 +257,15 @@ namespace AudioCapture.Media
             int hr = _dll.MediaSource_GetPrivateData(IntPtr.Zero, ref cbPrivateData);
             ThrowFailed(hr);
 
-            IntPtr c = Marshal.AllocHGlobal(cbPrivateData);
+            IntPtr pBuffer = Marshal.AllocHGlobal(cbPrivateData);
 
             try
             {
-                hr = _dll.MediaSource_GetPrivateData(c, ref cbPrivateData);
+                hr = _dll.MediaSource_GetPrivateData(pBuffer, ref cbPrivateData);
                 ThrowFailed(hr);
 
                 byte[] privatedata = new byte[cbPrivateData];
-                Marshal.Copy(c, privatedata, 0, cbPrivateData);
+                Marshal.Copy(pBuffer, privatedata, 0, cbPrivateData);
 
                 return privatedata;
 
@@ -273,7 +273,7 @@ namespace AudioCapture.Media
             finally
             {
                 // The unmanaged buffer is freed even when the second call or the copy throws.
-                Marshal.FreeHGlobal(c);
+                Marshal.FreeHGlobal(pBuffer);
             }
 
         }
