@@ -39,7 +39,7 @@ namespace AudioCapture.Media
                 return true;
             }
             _Library = LoadLibrary(libraryPath);
-            return !(null == _Library);
+            return null != _Library;
         }
 
         public static bool Shutdown()
@@ -82,11 +82,9 @@ namespace AudioCapture.Media
 
         protected static Core.Library LoadLibrary(string libraryPath)
         {
-            string lib;
-
             lock (Core.Library.Lock)
             {
-                lib = libraryPath + "\\" + "AudioCaptureLib.dll";
+                string lib = libraryPath + "\\" + "AudioCaptureLib.dll";
 
                 Core.Library l = Core.Library.Create(lib);
                 // The module must initialize successfully before the library is returned. A

@@ -61,10 +61,9 @@ namespace jalderia.utilities.process
         protected void _LoadFunctions(object o, BindingFlags flags)
         {
             FieldInfo[] fields = o.GetType().GetFields(flags);
-            object[] attrs;
             foreach (FieldInfo field in fields)
             {
-                attrs = field.GetCustomAttributes(typeof(LibraryImportAttribute), true);
+                object[] attrs = field.GetCustomAttributes(typeof(LibraryImportAttribute), true);
                 foreach (LibraryImportAttribute attr in attrs)
                 {
                     _AssignFunction(o, field, attr.Name);
