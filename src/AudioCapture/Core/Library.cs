@@ -68,7 +68,7 @@ namespace AudioCapture.Core
             FnOnCompleteCallback fnOnCompleteCallback);
 
         internal delegate int tFn_MediaSource_Close(
-            FnOnCompleteCallback fnOnResult);
+            FnOnCompleteCallback fnOnCompleteCallback);
         internal delegate int tFn_MediaSource_AddCallback(tFnOnFrame fnOnframe);
 
         internal delegate int tFn_MediaSource_AddStatusCallback(
