@@ -1,6 +1,7 @@
 using System;
-using System.Diagnostics;
 using System.Collections.Generic;
+
+using CSharp.Library.Log;
 
 namespace AudioCapture.Core
 {
@@ -66,9 +67,7 @@ namespace AudioCapture.Core
             }
             catch (Exception ex)
             {
-                Trace.WriteLine("ResultCallback::OnResult()::Failed");
-                Trace.WriteLine("Exception: " + ex.Message);
-                Trace.WriteLine(ex.StackTrace);
+                Logger.Instance.LogException(ex, "ResultCallback::OnResult()::Failed");
             }
             finally
             {
@@ -96,9 +95,7 @@ namespace AudioCapture.Core
             }
             catch (Exception ex)
             {
-                Trace.WriteLine("ResultCallback::OnResult()::Failed");
-                Trace.WriteLine("Exception: " + ex.Message);
-                Trace.WriteLine(ex.StackTrace);
+                Logger.Instance.LogException(ex, "ResultCallback::OnResult()::Failed");
             }
             finally
             {
