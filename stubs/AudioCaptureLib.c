@@ -104,7 +104,8 @@ static WaveFormat Format(void)
     return w;
 }
 
-/* Reads one UTF-16 string ended by a two-byte zero; false when the block ends first. */
+/* Reads one UTF-16 string ended by a two-byte zero into UTF-8, cut to fit; false when the block
+   ends first. */
 static int ReadString(const uint8_t *buffer, uint32_t size, uint32_t *pos, char *out, int cap)
 {
     int n = 0;
@@ -115,9 +116,16 @@ static int ReadString(const uint8_t *buffer, uint32_t size, uint32_t *pos, char 
             out[n] = 0;
             return 1;
         }
-        if (n < cap - 1)
-            out[n++] = c < 128 ? (char)c : '?';
+        if (n + (c < 0x80 ? 1 : c < 0x800 ? 2 : 3) >= cap)
+            continue;
+        if (c < 0x80)
+            out[n++] = (char)c;
+        else if (c < 0x800)
+            out[n++] = 0xC0 | c >> 6, out[n++] = 0x80 | (c & 0x3F);
+        else
+            out[n++] = 0xE0 | c >> 12, out[n++] = 0x80 | (c >> 6 & 0x3F), out[n++] = 0x80 | (c & 0x3F);
     }
+    out[n] = 0;
     return 0;
 }
 
@@ -351,21 +359,10 @@ int MediaSource_StartRecordingBegin(FnOnResult fnOnResult, FnOnComplete fnOnComp
     const uint8_t *pFilename, int cbFilename)
 {
     char path[4096];
-    int n = 0, i;
+    uint32_t pos = 0;
     int32_t hr = S_OK;
 
-    /* UTF-16 to UTF-8 */
-    for (i = 0; i + 1 < cbFilename && n < (int)sizeof path - 4; i += 2) {
-        uint16_t c = pFilename[i] | pFilename[i + 1] << 8;
-        if (c < 0x80)
-            path[n++] = (char)c;
-        else if (c < 0x800)
-            path[n++] = 0xC0 | c >> 6, path[n++] = 0x80 | (c & 0x3F);
-        else
-            path[n++] = 0xE0 | c >> 12, path[n++] = 0x80 | (c >> 6 & 0x3F), path[n++] = 0x80 | (c & 0x3F);
-    }
-    path[n] = 0;
-
+    ReadString(pFilename, (uint32_t)cbFilename, &pos, path, sizeof path);
     pthread_mutex_lock(&lock);
     if (!initialized || file)
         hr = E_UNEXPECTED;
